@@ -1,0 +1,12 @@
+namespace belroTec
+{
+    public enum Moves
+    {
+        Up,
+        Down,
+        Left,
+        Right,
+        Bomb,
+        Say
+    }
+}
