@@ -22,6 +22,17 @@ namespace BelroTec.Tests
         /// </summary>
         private static readonly string[] Crossing = { "######", "###.##", "#....#", "###.##", "######" };
 
+        /// <summary>
+        /// The bot bombs at (2,2) in the crossing, then steps Right and Up while the server still
+        /// reports its bomb.
+        /// </summary>
+        private static readonly string[] BombAndEscape =
+        {
+            Frame("", "", 2, 2, Crossing),
+            Frame("", "2,2 5\n", 2, 2, Crossing),
+            Frame("", "2,2 4\n", 3, 2, Crossing)
+        };
+
         [Fact]
         public void StartJoinsTheGame()
         {
@@ -31,21 +42,14 @@ namespace BelroTec.Tests
         [Fact]
         public void BombsThenFollowsTheEscapeOneStepAFrame()
         {
-            var replies = Play(
-                Frame("", "", 2, 2, Crossing),
-                Frame("", "2,2 5\n", 2, 2, Crossing),
-                Frame("", "2,2 4\n", 3, 2, Crossing));
-
-            Assert.Equal(new[] { "NAME torroza", "BOMB", "RIGHT", "UP" }, replies);
+            Assert.Equal(new[] { "NAME torroza", "BOMB", "RIGHT", "UP" }, Play(BombAndEscape));
         }
 
         [Fact]
         public void BlockedEscapeStepIsDroppedAndTheTurnDecidedAfresh()
         {
             // Another player steps onto the planned cell, so the bot takes the only other way.
-            var replies = Play(
-                Frame("", "", 2, 2, Crossing),
-                Frame("1 3,2\n", "2,2 5\n", 2, 2, Crossing));
+            var replies = Play(BombAndEscape[0], Frame("1 3,2\n", "2,2 5\n", 2, 2, Crossing));
 
             Assert.Equal(new[] { "NAME torroza", "BOMB", "LEFT" }, replies);
         }
@@ -83,11 +87,7 @@ namespace BelroTec.Tests
         {
             // At (3,1) three rocks lie in a new blast and Down, Down would escape it, but the
             // first bomb still stands.
-            var replies = Play(
-                Frame("", "", 2, 2, Crossing),
-                Frame("", "2,2 5\n", 2, 2, Crossing),
-                Frame("", "2,2 4\n", 3, 2, Crossing),
-                Frame("", "2,2 3\n", 3, 1, Crossing));
+            var replies = Play(BombAndEscape.Concat(new[] { Frame("", "2,2 3\n", 3, 1, Crossing) }).ToArray());
 
             Assert.Equal(new[] { "NAME torroza", "BOMB", "RIGHT", "UP", "DOWN" }, replies);
         }
