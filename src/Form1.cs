@@ -65,6 +65,9 @@ namespace belroTec
                     if (line.Equals("MAP"))
                         DoShit();
                 }
+
+                // The server closed the connection: closing this end too ends the outer loop.
+                client.Client.Close();
             }
         }
 
@@ -309,9 +312,9 @@ namespace belroTec
                         }
                     }
 
-                    // This returns after the first neighbour that has any second step, so later
-                    // neighbours are not scored.
-                    return possibleEscapeMoves;
+                    // The escapes found so far are returned once there are any. A neighbour whose
+                    // second steps all fail goes on to the three-step escapes below.
+                    if (possibleEscapeMoves.Any()) return possibleEscapeMoves;
                 }
 
                 foreach (var possibleMove in possibleSafeMoves)
@@ -333,7 +336,7 @@ namespace belroTec
             }
 
             // An empty result means no escape was found, and DoShit then falls back to moving.
-            return new List<List<PossibleMove>>();
+            return possibleEscapeMoves;
         }
 
         /// <summary>
@@ -974,9 +977,13 @@ namespace belroTec
 
         private void BtnStartClick(object sender, EventArgs e)
         {
-            // Every click starts a new worker and a new connection.
+            // One worker and connection at a time: Start comes back when the worker ends. Mono
+            // still clicks a disabled button that has the focus.
+            if (!btnStart.Enabled) return;
+            btnStart.Enabled = false;
             var bw = new BackgroundWorker();
             bw.DoWork += StartAi;
+            bw.RunWorkerCompleted += (o, args) => btnStart.Enabled = true;
             bw.RunWorkerAsync(ip.Text);
         }
 

@@ -14,8 +14,6 @@ namespace BelroTec.Tests
 {
     public class Form1Tests
     {
-        private static readonly List<TcpClient> OpenClients = new List<TcpClient>();
-
         /// <summary>
         /// A crossing with the bot at (2,2): three rocks lie in its blast, and its way out goes
         /// Right, then Up, Down or Right, since Left is a dead end.
@@ -104,7 +102,8 @@ namespace BelroTec.Tests
 
         /// <summary>
         /// Clicks Start on a new window and plays the server's part on 127.0.0.1:54321: the bot's
-        /// first line, then its reply to each frame.
+        /// first line, then its reply to each frame. When the server then closes, the bot closes
+        /// its end too.
         /// </summary>
         private static List<string> Play(params string[] frames)
         {
@@ -119,9 +118,6 @@ namespace BelroTec.Tests
                 var accept = listener.AcceptTcpClientAsync();
                 Assert.True(accept.Wait(5000), "the bot did not connect");
                 var client = accept.Result;
-                // The bot's worker loops without end on a closed stream, so each connection stays
-                // open, and the worker waits, until the run ends.
-                OpenClients.Add(client);
                 client.ReceiveTimeout = 5000;
                 var reader = new StreamReader(client.GetStream());
                 var replies = new List<string> { reader.ReadLine() };
@@ -131,6 +127,9 @@ namespace BelroTec.Tests
                     client.GetStream().Write(bytes, 0, bytes.Length);
                     replies.Add(reader.ReadLine());
                 }
+                client.Client.Shutdown(SocketShutdown.Send);
+                Assert.Null(reader.ReadLine());
+                client.Close();
                 return replies;
             }
             finally
