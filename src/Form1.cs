@@ -284,9 +284,8 @@ namespace belroTec
                 var possibleMoves = PossibleSafeMoves(move.Move.Key.X, move.Move.Key.Y, 2);
 
                 var possibleSafeMoves = new List<PossibleMove>();
-                foreach (var possibleMove in possibleMoves)
+                foreach (var safeMove in possibleMoves)
                 {
-                    var safeMove = possibleMove;
                     // Stepping back onto the current cell is dropped, since the bomb would lie
                     // there.
                     if (safeMove.Move.Key.X != _myPos.X || safeMove.Move.Key.Y != _myPos.Y)
@@ -295,9 +294,8 @@ namespace belroTec
 
                 if (possibleSafeMoves.Any())
                 {
-                    foreach (var possibleMove in possibleSafeMoves)
+                    foreach (var safeMove in possibleSafeMoves)
                     {
-                        var safeMove = possibleMove;
                         // The second cell must stay safe through turns 3 to 5.
                         if (IsSafe(safeMove.Move.Key.X, safeMove.Move.Key.Y, 3)
                             && IsSafe(safeMove.Move.Key.X, safeMove.Move.Key.Y, 4)
@@ -317,9 +315,8 @@ namespace belroTec
                     if (possibleEscapeMoves.Any()) return possibleEscapeMoves;
                 }
 
-                foreach (var possibleMove in possibleSafeMoves)
+                foreach (var safeMove in possibleSafeMoves)
                 {
-                    var safeMove = possibleMove;
                     var escapedMoves = PossibleSafeMoves(safeMove.Move.Key.X, safeMove.Move.Key.Y, 3);
                     foreach (var possibleMove2 in escapedMoves)
                     {
