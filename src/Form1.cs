@@ -318,14 +318,14 @@ namespace belroTec
                 foreach (var safeMove in possibleSafeMoves)
                 {
                     var escapedMoves = PossibleSafeMoves(safeMove.Move.Key.X, safeMove.Move.Key.Y, 3);
-                    foreach (var possibleMove2 in escapedMoves)
+                    foreach (var escapedMove in escapedMoves)
                     {
                         GetEscapeAndBombAffect(possibleEscapeMoves,
                             new List<KeyValuePair<MapElement, Moves>>
                             {
                                 move.Move,
                                 safeMove.Move,
-                                possibleMove2.Move,
+                                escapedMove.Move,
                             });
                     }
                 }
@@ -463,7 +463,7 @@ namespace belroTec
 
         private void GetMove(MapElement target, out MapElement fromElement, out MapElement toElement)
         {
-            var a = new List<MapElement> { target };
+            var path = new List<MapElement> { target };
 
             // With no parent, the target was not reached or is the start itself. A parent pointing
             // back at the target is a two-node loop. Either way there is no first step.
@@ -477,12 +477,12 @@ namespace belroTec
             while (target.Parent != null)
             {
                 target = target.Parent;
-                a.Insert(0, target);
+                path.Insert(0, target);
             }
 
-            // a[0] is the search start and a[1] the first step from it.
-            toElement = a[1];
-            fromElement = a[0];
+            // path[0] is the search start and path[1] the first step from it.
+            toElement = path[1];
+            fromElement = path[0];
         }
 
         private MapElement Astar(Point toPoint, Point fromPoint)
@@ -912,10 +912,10 @@ namespace belroTec
                         // = 1.
                         for (var y = 0; y < _map.Count; y++)
                         {
-                            var row2 = _map[y];
-                            for (var x = 0; x < row2.Count; x++)
+                            var mapRow = _map[y];
+                            for (var x = 0; x < mapRow.Count; x++)
                             {
-                                var element = row2[x];
+                                var element = mapRow[x];
 
                                 var tempElement = GetElementAt(x + 1, y);
                                 if (tempElement is Rock) element.Impact += 1;
